@@ -133,7 +133,7 @@ namespace SavedServerPasswords
             return false;
         }
 
-        static Transform FindDeep(Transform root, string name)
+        internal static Transform FindDeep(Transform root, string name)
         {
             if (root == null) return null;
             foreach (var t in root.GetComponentsInChildren<Transform>(true))
@@ -142,7 +142,7 @@ namespace SavedServerPasswords
         }
 
         // Borrow the font of a Text on the same canvas, or of any Text in the scene.
-        static Font PickFont(Transform near)
+        internal static Font PickFont(Transform near)
         {
             var src = near.GetComponentInParent<Canvas>()?.GetComponentInChildren<Text>(true)
                    ?? UnityEngine.Object.FindObjectOfType<Text>();
@@ -203,7 +203,7 @@ namespace SavedServerPasswords
             toggle.onValueChanged.AddListener(v => Plugin.Remember = v);
         }
 
-        static RectTransform NewChild(GameObject parent, string name, Vector2 size)
+        internal static RectTransform NewChild(GameObject parent, string name, Vector2 size)
         {
             var rt = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
             rt.SetParent(parent.transform, false);
