@@ -17,7 +17,7 @@ namespace SavedServerPasswords
         const string ObjectName = "SSP_RememberPassword";
 
         float _nextScan;
-        bool _logged;
+        bool _noFieldLogged;
 
         void Update()
         {
@@ -34,10 +34,10 @@ namespace SavedServerPasswords
         {
             // The password dialog is a private field on ZNet. An active input field
             // that is not the FejdStartup server password field is a candidate.
-            Transform myDialog = null;
+            Transform dialog = null;
             if (ZNet.instance != null)
-                myDialog = AccessTools.Field(typeof(ZNet), "m_passwordDialog")?.GetValue(ZNet.instance) as Transform;
-            bool dialogOpen = myDialog != null && myDialog.gameObject.activeInHierarchy;
+                dialog = AccessTools.Field(typeof(ZNet), "m_passwordDialog")?.GetValue(ZNet.instance) as Transform;
+            bool dialogOpen = dialog != null && dialog.gameObject.activeInHierarchy;
 
             object serverField = null;
             if (FejdStartup.instance != null)
@@ -53,7 +53,7 @@ namespace SavedServerPasswords
                 if (input.name.StartsWith("SSP_")) continue;
                 if (InsideNamed(input.transform, "JoinPanel")) continue;
 
-                bool inDialog = dialogOpen && input.transform.IsChildOf(myDialog);
+                bool inDialog = dialogOpen && input.transform.IsChildOf(dialog);
                 if (!inDialog && !IsPasswordType(input) && !HasPasswordLabelNearby(input.transform)) { LogOnce(input); continue; }
 
                 if (FindDeep(input.transform.parent, ObjectName) != null) continue;
@@ -64,7 +64,7 @@ namespace SavedServerPasswords
             }
             // Only a dialog whose field we could not identify is worth reporting;
             // otherwise this would fire on every scan.
-            if (!_logged && dialogOpen) { _logged = true; Plugin.Log.LogWarning("Password dialog is open but no input field was found under it."); }
+            if (!_noFieldLogged && dialogOpen) { _noFieldLogged = true; Plugin.Log.LogWarning("Password dialog is open but no input field was found under it."); }
         }
 
         void LogOnce(Component input)
